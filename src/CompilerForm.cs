@@ -96,7 +96,7 @@ internal sealed class CompilerForm : Form
     /// Mnemonics are turned off so an "&amp;" in a label or backend message shows as itself instead
     /// of becoming an access key.
     /// </summary>
-    static void Add(TableLayoutPanel panel, Control control) { if (control is Label) ((Label)control).UseMnemonic = false; control.Anchor = AnchorStyles.Left | AnchorStyles.Right; panel.Controls.Add(control); }
+    static void Add(TableLayoutPanel panel, Control control) { if (control is Label label) label.UseMnemonic = false; control.Anchor = AnchorStyles.Left | AnchorStyles.Right; panel.Controls.Add(control); }
     static Button Button(string label, EventHandler handler) { var b = new Button { Text = label, AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(33, 43, 52), ForeColor = Color.WhiteSmoke, Padding = new Padding(6, 2, 6, 2), Margin = new Padding(0, 0, 8, 4) }; b.Click += handler; return b; }
     static void Open(string url) { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
     void Apply(Dictionary<string, object> data)
